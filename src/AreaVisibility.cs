@@ -40,7 +40,7 @@ namespace Bitsbolts {
                 , instr => instr.MatchLdarg(0)
                 , instr => instr.MatchLdsfld<AreaData>("Areas")
                 , instr => instr.MatchLdloc(0)
-                , instr => instr.MatchCallvirt<AreaData>("get_Item")
+                , instr => instr.MatchCallvirt<List<AreaData>>("get_Item")
                 )) {
                 Logger.Log(LogLevel.Error, "Bitsbolts.AreaVisibility", $"IL@{cursor.Index}: Hook failed to find Area.get_Item()");
                 return;

@@ -9,7 +9,7 @@ namespace Bitsbolts {
         /// Groups items by key and yields buckets in ascending key order; items with equal keys
         /// keep their input order, so the sort is stable.
         /// </summary>
-        internal static IEnumerable<T> CountingSort<T, K>(IEnumerable<T> input, Func<T, K> key_func) {
+        internal static IEnumerable<T> CountingSort<T, K>(this IEnumerable<T> input, Func<T, K> key_func) {
             SortedDictionary<K, List<T>> index = new SortedDictionary<K, List<T>>();
             foreach (T item in input) {
                 K key = key_func(item);

@@ -4,8 +4,105 @@ using Monocle;
 using System;
 using System.Collections.Generic;
 using System.Reflection;
+using YamlDotNet.Core;
+using YamlDotNet.Core.Events;
+using YamlDotNet.Serialization;
 
 namespace Bitsbolts {
+    /// <summary>
+    /// YAML form is a two-key mapping, name then data; the name picks the registered restorer whose
+    /// DataType decides how data is read.
+    /// </summary>
+    public struct SerializedEntity<T> : IYamlConvertible
+    {
+        public string Name;
+        public T Data;
+
+        public static explicit operator SerializedEntity<object>(SerializedEntity<T> self)
+        {
+            return new SerializedEntity<object> { Name = self.Name, Data = self.Data };
+        }
+
+        public static explicit operator SerializedEntity<T>(SerializedEntity<object> self)
+        {
+            return new SerializedEntity<T> { Name = self.Name, Data = (T) self.Data };
+        }
+
+        void IYamlConvertible.Read(IParser parser, Type expected, ObjectDeserializer nested)
+        {
+            parser.Consume<MappingStart>();
+            // Key scalars are consumed without checking them, so the order name, data must be kept
+            // when writing.
+            parser.Consume<Scalar>();
+            Name = (string) nested(typeof(string));
+
+            if (SessionEntity.Restorers.ContainsKey(Name))
+            {
+                SessionEntity.Restorer restorer = SessionEntity.Restorers[Name];
+                parser.Consume<Scalar>();
+                Data = (T) nested(restorer.DataType);
+            }
+            else
+            {
+                // Unknown names abort deserialisation instead of silently dropping the entry.
+                throw new KeyNotFoundException($"Entity restorer for data {Name} is not registered!");
+            }
+
+            parser.Consume<MappingEnd>();
+        }
+
+        void IYamlConvertible.Write(IEmitter emitter, ObjectSerializer nested)
+        {
+            emitter.Emit(new MappingStart());
+
+            emitter.Emit(new Scalar("name"));
+            nested(Name, typeof(string));
+
+            emitter.Emit(new Scalar("data"));
+            // Runtime type is used so the emitted data matches what the restorer's DataType will
+            // read back; null Data throws here.
+            nested(Data, Data.GetType());
+
+            emitter.Emit(new MappingEnd());
+        }
+    }
+
+    public class SerializedEntityLookup : Dictionary<EntityID, SerializedEntity<object>>
+    {
+        public SerializedEntityLookup() { }
+
+        public SerializedEntityLookup(int capacity) : base(capacity) { }
+
+        public SerializedEntity<T> Get<T>(EntityID key)
+        {
+            // Throws InvalidCastException if the stored Data is not a T.
+            return (SerializedEntity<T>) base[key];
+        }
+
+        public void Set<T>(EntityID key, SerializedEntity<T> value)
+        {
+            base[key] = (SerializedEntity<object>) value;
+        }
+    }
+
+    /// <summary>
+    /// Targets only constructors, which are expected to take (EntityID, object data, string name).
+    /// </summary>
+    [AttributeUsage(AttributeTargets.Constructor, AllowMultiple = false, Inherited = false)]
+    public class RestoreEntity : Attribute
+    {
+        public string Name;
+        public Type DataType;
+        public bool LoaderOnly;
+
+        public RestoreEntity(string name, Type dataType, bool loaderOnly = true)
+        {
+            Name = name;
+            DataType = dataType;
+            LoaderOnly = loaderOnly;
+        }
+    }
+
     /// <summary>
     /// Code to restore entities stored in the session when a level is loaded.
     /// </summary>

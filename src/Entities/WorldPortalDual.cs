@@ -1,3 +1,4 @@
+using Bitsbolts.Triggers;
 using Celeste;
 using Celeste.Mod.Entities;
 using Microsoft.Xna.Framework;
@@ -11,7 +12,7 @@ namespace Bitsbolts.Entities
     [CustomEntity("Bitsbolts/WorldPortalDual")]
     public class WorldPortalDual : Entity
     {
-        internal WorldPortal[] portals = new WorldPortal[2];
+        internal SeamlessTeleport[] portals = new SeamlessTeleport[2];
 
         public WorldPortalDual(EntityData data, Vector2 offset) : base(data.Position+offset)
         {
@@ -35,10 +36,10 @@ namespace Bitsbolts.Entities
                 width = data.Height / 2;
             }
             // First portal sits at the entity's position and points at the first node.
-            portals[0] = new WorldPortal(new EntityData() { Width = height, Height = width, Position = data.Position, Nodes = new Vector2[] { data.Nodes[0] }, Values = new Dictionary<string, object>() { { "flags", data.Attr("flags", string.Empty)} } }, offset);
+            portals[0] = new SeamlessTeleport(new EntityData() { Width = height, Height = width, Position = data.Position, Nodes = new Vector2[] { data.Nodes[0] }, Values = new Dictionary<string, object>() { { "flags", data.Attr("flags", string.Empty)} } }, offset);
             // Second portal is the other half, placed at the node and pointing back at the other
             // half of the entity's area, so the pair links both ways.
-            portals[1] = new WorldPortal(new EntityData() { Width = height, Height = width, Position = data.Nodes[0] + portalDelta, Nodes = new Vector2[] { data.Position + portalDelta }, Values = new Dictionary<string, object>() { { "flags", data.Attr("flags", string.Empty) } } }, offset);
+            portals[1] = new SeamlessTeleport(new EntityData() { Width = height, Height = width, Position = data.Nodes[0] + portalDelta, Nodes = new Vector2[] { data.Position + portalDelta }, Values = new Dictionary<string, object>() { { "flags", data.Attr("flags", string.Empty) } } }, offset);
         }
 
         public override void Added(Scene scene)
@@ -46,7 +47,7 @@ namespace Bitsbolts.Entities
             base.Added(scene);
             // This entity only places the pair and does not stay in the scene itself.
             RemoveSelf();
-            foreach (WorldPortal portal in portals)
+            foreach (SeamlessTeleport portal in portals)
                 scene.Add(portal);
         }
     }

@@ -28,6 +28,21 @@ internal class Inlining {
     internal static void Load() {
         if (MainModule.Settings.DisableInlining)
             DisableInlining();
+        On.Celeste.Level.LoadLevel += OnLevelLoadLevel;
+    }
+
+    [OnUnload]
+    internal static void Unload() {
+        On.Celeste.Level.LoadLevel -= OnLevelLoadLevel;
+    }
+
+    /// <summary>
+    /// The card is offered once a level has been loaded from the loader.
+    /// </summary>
+    private static void OnLevelLoadLevel(On.Celeste.Level.orig_LoadLevel orig, Level level, Player.IntroTypes playerIntro, bool isFromLoader) {
+        orig(level, playerIntro, isFromLoader);
+        if (isFromLoader)
+            TryDisableInlining(level);
     }
 
     internal static void TryDisableInlining(Scene overlayScene) {

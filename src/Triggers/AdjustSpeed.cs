@@ -17,6 +17,8 @@ namespace Bitsbolts.Triggers {
         public readonly float MaxSpeed;
         public readonly bool Speedup;
         public readonly bool Slowdown;
+        public readonly bool XAxis;
+        public readonly bool YAxis;
 
         public AdjustSpeed(EntityData data, Vector2 offset) : base(data, offset) {
             this.Speed = data.Float("speed");
@@ -26,25 +28,52 @@ namespace Bitsbolts.Triggers {
             this.MaxSpeed = data.Float("maxSpeed", Single.PositiveInfinity);
             this.Speedup = data.Bool("speedup", true);
             this.Slowdown = data.Bool("slowdown", true);
+            XAxis = data.Bool("xAxis", true);
+            YAxis = data.Bool("yAxis", true);
             var flags = Parsing.ParseFlagstrs(data.Attr("flags", ""), true);
             if (flags.Count > 0) Add(new FlagstrCollidable(flags));
         }
 
-        public override void OnStay(Player player) {
+        public override void OnStay(Player player)
+        {
             base.OnStay(player);
-            float playerSpeed = player.Speed.Length();
-            // An inclusive gate on the current speed. The default MaxSpeed of infinity leaves no
-            // upper limit.
-            if (this.MinSpeed <= playerSpeed && playerSpeed <= this.MaxSpeed) {
-                // When the speed already equals Speed, both branches allow it, and Approach leaves
-                // it unchanged.
-                if ((playerSpeed <= this.Speed && this.Speedup) || (this.Speed <= playerSpeed && this.Slowdown)) {
-                    float newPlayerSpeed = Calc.Approach(playerSpeed, this.Speed, this.Acceleration * Engine.DeltaTime);
-                    // Scaling the whole vector keeps the direction and changes only its length. A
-                    // stationary player is skipped, which avoids dividing by zero.
-                    if (playerSpeed > 0f)
-                        player.Speed *= newPlayerSpeed / playerSpeed;
-                }
+
+            float mag;
+            if (XAxis && YAxis)
+                mag = player.Speed.Length();
+            else if (XAxis)
+                mag = Math.Abs(player.Speed.X);
+            else if (YAxis)
+                mag = Math.Abs(player.Speed.Y);
+            else
+                throw new Exception("Trigger affects no axes' speed, won't do anything");
+
+            // Speeds outside MinSpeed..MaxSpeed are left alone entirely.
+            if (MinSpeed > mag || mag > MaxSpeed)
+                return;
+
+            // Acts only if moving toward Speed is allowed: below it needs Speedup, above it needs
+            // Slowdown.
+            if (!(mag <= Speed && Speedup) && !(Speed <= mag && Slowdown))
+                return;
+
+            // Moves at most Acceleration per second, e.g. 600 at 60 fps changes speed by 10 per
+            // frame.
+            float newmag = Calc.Approach(mag, Speed, Acceleration * Engine.DeltaTime);
+
+            if (XAxis && YAxis)
+            {
+                mag = player.Speed.Length();
+                // If the player is still, SafeNormalize falls back to the facing direction so
+                // speed can build from zero.
+                player.Speed = Calc.SafeNormalize(player.Speed, new Vector2((float) player.Facing, 0), newmag);
+            } else if (XAxis)
+            {
+                // Sign is 0 at rest, so a single axis cannot start from zero speed.
+                player.Speed.X = Math.Sign(player.Speed.X) * newmag;
+            } else if (YAxis)
+            {
+                player.Speed.Y = Math.Sign(player.Speed.Y) * newmag;
             }
         }
     }

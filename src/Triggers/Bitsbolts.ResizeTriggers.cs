@@ -38,7 +38,7 @@ namespace Bitsbolts.Triggers {
             // The area mode needs exactly two nodes, used as opposite corners of the rectangle.
             if (Mode == ResizeTriggersMode.CoversAreaRect && data.Nodes.Length != 2)
                 throw new IndexOutOfRangeException($"Bitsbolts/ResizeTriggers must have exactly 2 nodes when mode is covers area");
-            if (Mode == ResizeTriggersMode.CoversAreaRect && data.Nodes.Length >= 3)
+            if (Mode == ResizeTriggersMode.CoversAreaPolygon && data.Nodes.Length < 3)
                 throw new IndexOutOfRangeException($"Bitsbolts/ResizeTriggers must have at least 3 nodes when mode is covers polygon");
             
             switch (Mode) {

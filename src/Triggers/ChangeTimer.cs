@@ -31,6 +31,13 @@ namespace Bitsbolts.Triggers {
             Add(new TransitionTrigger(false));
         }
 
-        public override void OnEnter(Player player) => base.OnStay(player);
+        public override void OnEnter(Player player) {
+            base.OnEnter(player);
+            Level level = Scene as Level;
+            if (PreventStart && !level.TimerStarted) level.TimerStopped = true;
+            if (Start) level.TimerStarted = !(level.TimerStopped = false);
+            if (Stop) level.TimerStopped = true;
+            if (Hide) level.TimerHidden = true;
+        }
     }
 }

@@ -1,6 +1,6 @@
 using Celeste.Mod.Entities;
 using System.Linq;
-using static Bitsbolts.Components;
+using Bitsbolts.Components;
 
 namespace Bitsbolts.Triggers;
 
@@ -14,6 +14,18 @@ public class UnlockLevelBounds : Trigger
         if (tFlags.Count > 0) {
             Add(new FlagstrTrigger(tFlags));
         }
+    }
+
+    [OnLoad]
+    static internal void Load()
+    {
+        On.Celeste.Player.ClimbBoundsCheck += OnClimbBoundsCheck;
+    }
+
+    [OnUnload]
+    static internal void Unload()
+    {
+        On.Celeste.Player.ClimbBoundsCheck -= OnClimbBoundsCheck;
     }
 
     public override void OnEnter(Player player)
@@ -52,5 +64,12 @@ public class UnlockLevelBounds : Trigger
         }
 
         base.Removed(scene);
+    }
+
+    static bool OnClimbBoundsCheck(On.Celeste.Player.orig_ClimbBoundsCheck orig, Player player, int direction)
+    {
+        // Short-circuits: with bounds off the climb check always passes and the original check
+        // never runs.
+        return !player.EnforceLevelBounds || orig.Invoke(player, direction);
     }
 }

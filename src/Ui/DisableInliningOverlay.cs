@@ -3,7 +3,7 @@ using MonoMod;
 using MonoMod.Utils;
 using System.Collections;
 using System.Collections.Generic;
-using static Bitsbolts.Components;
+using Bitsbolts.Components;
 using static Bitsbolts.MainModule;
 
 namespace Bitsbolts.Ui;
@@ -27,12 +27,20 @@ internal class DisableInliningOverlay : Overlay
         Ignore,
     }
 
+    internal DisableInliningOverlay()
+    {
+        this.Tag |= (int)Tags.HUD | (int)Tags.PauseUpdate | (int)Tags.FrozenUpdate | (int)Tags.TransitionUpdate;
+    }
+
     public override void Added(Scene scene)
     {
         // Postcard, text holder and menu are added hidden. They are drawn only through the card's
         // renderer and updated by hand in Update.
         scene.Add(postcard = new SubrendererPostcard(scene, renderer = new PostcardRenderer()) { Visible = false, });
         scene.Add(componentSlave = new Entity() { Visible = false });
+        componentSlave.Add(new FancyTextComponent(FancyText.Parse(
+            Util.DialogNlOrKey("bitsbolts_card_disableinlining_title"),
+            300, 1), new Vector2(625f, 90f), new Vector2(0.5f, 0.5f), true));
         componentSlave.Add(new FancyTextComponent(
             Celeste.FancyText.Parse(Util.DialogNlOrKey("bitsbolts_card_disableinlining_body"), (int)(postcard.Width * 0.8), 5),
             new Vector2(postcard.Width / 2, 130)
