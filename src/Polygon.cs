@@ -197,7 +197,7 @@ namespace Bitsbolts
             if (!CollideExt.RectToRect(localMin + AbsolutePosition, localMax + AbsolutePosition, polygon.localMin + polygon.AbsolutePosition, polygon.localMax + polygon.AbsolutePosition))
                 return false;
 
-            Vector2[] cpoints = shiftPoints(polygon.AbsolutePosition - AbsolutePosition);
+            Vector2[] cpoints = shiftPoints(AbsolutePosition - polygon.AbsolutePosition);
             return CollideExt.PolyToPoly(cpoints, polygon.points);
         }
 

@@ -75,7 +75,7 @@ namespace Bitsbolts.Components {
             // the previous facing.
             sprite.Scale = Calc.Abs(newState.Scale);
             if (sprite.Scale.X != 0) {
-                hair.Facing = (Facings) System.Math.Sign(sprite.Scale.X);
+                hair.Facing = (Facings) System.Math.Sign(newState.Scale.X);
                 player.Facing = hair.Facing;
             }
             

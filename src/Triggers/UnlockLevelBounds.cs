@@ -55,7 +55,7 @@ public class UnlockLevelBounds : Trigger
     {
         // Bounds are re-enforced only when no bounds trigger is still triggered, so removing one
         // does not relock a player standing in another.
-        if (scene.Tracker.GetEntities<UnlockLevelBounds>().All(trig => !(trig as UnlockLevelBounds).Triggered))
+        if (scene.Tracker.GetEntities<UnlockLevelBounds>().All(trig => trig == this || !(trig as UnlockLevelBounds).Triggered))
         {
             foreach (Player player in scene.Tracker.GetEntities<Player>())
             {

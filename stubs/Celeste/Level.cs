@@ -90,6 +90,7 @@ namespace Celeste {
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void TransitionTo(LevelData next, Vector2 direction) {
             Player player = Tracker.GetEntity<Player>();
+            player.CleanUpTriggers();
             Transitioning = true;
             UnloadLevel();
             Session.Level = next.Name;
@@ -120,7 +121,7 @@ namespace Celeste {
             if (!TimerStarted && !TimerStopped && player.Speed != Vector2.Zero) TimerStarted = true;
             if (TimerStarted && !TimerStopped) Session.Time += TimeSpan.FromSeconds(Engine.RawDeltaTime).Ticks;
             if (!Transitioning) EnforceBounds(player);
-            Camera.Position = player.CameraTarget;
+            if (player.Scene == this) Camera.Position = player.CameraTarget;
         }
 
         /// <summary>Holds the player inside the room, or walks it into the room beyond that edge; below the map it dies.</summary>

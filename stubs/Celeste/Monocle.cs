@@ -58,7 +58,7 @@ namespace Monocle {
             Entities.UpdateLists();
         }
         public virtual void Update() {
-            if (!Paused) Entities.Update();
+            Entities.Update();
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
         public virtual void AfterUpdate() {
@@ -334,8 +334,8 @@ namespace Monocle {
     public class SwapImmediately : IEnumerator {
         public IEnumerator Inner;
         public SwapImmediately(IEnumerator inner) { Inner = inner; }
-        public object Current => Inner;
-        public bool MoveNext() => false;
+        public object Current => Inner.Current;
+        public bool MoveNext() => Inner.MoveNext();
         public void Reset() { }
     }
 

@@ -147,7 +147,8 @@ namespace Celeste {
             Finished = true;
             Level level = SceneAs<Level>();
             if (DeathAction == null) DeathAction = level.Reload;
-            DeathAction();
+            // As after the game's wipe-out: the action runs once the entities have updated.
+            level.OnEndOfFrame += DeathAction;
         }
     }
 
