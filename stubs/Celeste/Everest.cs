@@ -71,7 +71,6 @@ namespace Celeste.Mod {
             public static List<string> Roots = new List<string>();
         }
 
-        public static List<EverestModule> Modules = new List<EverestModule>();
         public static string PathSettings = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "bitsbolts-saves");
         public static bool RestartRequested;
         public static readonly ISerializer YamlSerializer = new SerializerBuilder().Build();
@@ -98,17 +97,11 @@ namespace Celeste.Mod {
             }
             module.LoadSettings();
             if (module.SessionType != null) module._Session = (EverestModuleSession) Activator.CreateInstance(module.SessionType);
-            Modules.Add(module);
             module.Load();
             module.LoadContent(true);
             module.Initialize();
             Tracker.Initialize();
             Logger.Log(LogLevel.Info, "Everest", $"Module {module.Name} loaded");
-        }
-
-        public static void Unregister(EverestModule module) {
-            module.Unload();
-            Modules.Remove(module);
         }
 
         private static Func<EntityData, Vector2, EntityID, Entity> EntityConstructor(Type type) {

@@ -27,7 +27,6 @@ namespace Celeste {
         public ScreenWipe Wipe;
         public BackdropRenderer Background = new BackdropRenderer();
         public BackdropRenderer Foreground = new BackdropRenderer();
-        public Player.IntroTypes LastIntroType;
         private LightningRenderer lightning = new LightningRenderer();
         private Vector2 transitionTarget;
         private Vector2 transitionDirection;
@@ -51,7 +50,6 @@ namespace Celeste {
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void orig_LoadLevel(Player.IntroTypes playerIntro, bool isFromLoader = false) {
-            LastIntroType = playerIntro;
             Frozen = false;
             lightning.Reset();
             Vector2 offset = new Vector2(Session.LevelData.Bounds.Left, Session.LevelData.Bounds.Top);
@@ -223,7 +221,6 @@ namespace Celeste {
         public bool Bool(string key, bool defaultValue = false) => bool.TryParse(Attr(key, null), out bool value) ? value : defaultValue;
         public float Float(string key, float defaultValue = 0f) =>
             float.TryParse(Attr(key, null), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float value) ? value : defaultValue;
-        public int Int(string key, int defaultValue = 0) => int.TryParse(Attr(key, null), out int value) ? value : defaultValue;
     }
 
     public class LevelData {

@@ -39,7 +39,6 @@ namespace Monocle {
 
     public class Scene : IEnumerable<Entity> {
         public bool Paused;
-        public float TimeActive;
         public EntityList Entities;
         public Tracker Tracker;
         public event Action OnEndOfFrame;
@@ -50,11 +49,7 @@ namespace Monocle {
         }
 
         public virtual void Begin() { }
-        public virtual void End() {
-            foreach (Entity entity in Entities) entity.SceneEnd(this);
-        }
         public virtual void BeforeUpdate() {
-            TimeActive += Engine.DeltaTime;
             Entities.UpdateLists();
         }
         public virtual void Update() {
@@ -170,7 +165,6 @@ namespace Monocle {
         public bool Active = true;
         public bool Visible = true;
         public bool Collidable = true;
-        public int Depth;
         public Scene Scene { get; private set; }
         public ComponentList Components;
         private int tag;
@@ -228,7 +222,6 @@ namespace Monocle {
         public T SceneAs<T>() where T : Scene => Scene as T;
 
         public bool CollideCheck(Entity other) => Collide.Check(this, other);
-        public bool CollideCheck<T>() where T : Entity => Scene.Tracker.GetEntities<T>().Any(e => Collide.Check(this, e));
         public T CollideFirst<T>() where T : Entity => (T) Scene.Tracker.GetEntities<T>().FirstOrDefault(e => Collide.Check(this, e));
         public List<Entity> CollideAll<T>() where T : Entity => Scene.Tracker.GetEntities<T>().Where(e => Collide.Check(this, e)).ToList();
 
@@ -695,7 +688,6 @@ namespace Monocle {
     public class PixelFontSize {
         public float Size;
         public int LineHeight;
-        public Dictionary<int, int> CharWidths = new Dictionary<int, int>();
         public float Measure(char c) => c == ' ' ? LineHeight / 3f : LineHeight / 2f;
     }
 

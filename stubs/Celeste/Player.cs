@@ -11,10 +11,7 @@ namespace Celeste {
             public Vector2 Position;
             public float TimeStamp;
             public string Animation;
-            public Facings Facing;
-            public bool OnGround;
             public Color HairColor;
-            public int Depth;
             public Vector2 Scale;
             public Vector2 DashDirection;
         }
@@ -105,9 +102,6 @@ namespace Celeste {
             Rectangle bounds = SceneAs<Level>().Bounds;
             return Left + dir * 2 >= bounds.Left && Right + dir * 2 < bounds.Right;
         }
-
-        /// <summary>Whether the player can climb toward dir: the climb-bounds check must pass.</summary>
-        public bool ClimbCheck(int dir) => ClimbBoundsCheck(dir);
 
         public bool ClimbHopBlockedCheck() {
             foreach (LedgeBlocker blocker in Scene.Tracker.GetComponents<LedgeBlocker>()) {

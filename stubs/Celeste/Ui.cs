@@ -5,7 +5,6 @@ using Monocle;
 
 namespace Celeste {
     public class Language {
-        public string Id = "english";
         public Dictionary<string, string> Dialog = new Dictionary<string, string>();
         public bool CanDisplay(string text) => true;
     }

@@ -53,7 +53,6 @@ namespace MonoMod.Cil {
 
         public Instruction Next => index < context.Instrs.Count ? context.Instrs[index] : null;
 
-        public Instruction Prev => index > 0 ? context.Instrs[index - 1] : null;
 
         public ILCursor Goto(int index, MoveType moveType = MoveType.Before) {
             Index = moveType == MoveType.After ? index + 1 : index;
