@@ -62,11 +62,11 @@ namespace Example {
             if (Module == null) {
                 Module = new MainModule();
                 System.IO.Directory.CreateDirectory(Everest.PathSettings);
-                System.IO.File.WriteAllText(Module.SettingsPath, new SerializerBuilder().Build().Serialize(file.settings));
+                System.IO.File.WriteAllText(Module.SettingsPath, Everest.YamlSerializer.Serialize(file.settings));
                 Everest.Register(Module);
                 foreach (string line in Everest.SettingsMenu(Module)) output("Setting " + line);
             } else {
-                foreach (KeyValuePair<string, bool> setting in file.settings) Module.SettingsType.GetProperty(setting.Key).SetValue(Module._Settings, setting.Value);
+                foreach (KeyValuePair<string, bool> setting in file.settings) SetSetting(setting.Key, setting.Value);
             }
             MapData map = new MapData(new AreaKey { SID = "example/map" }, () => file.rooms.Select(ToLevelData).ToList());
             Level level = Everest.StartLevel(new Session(map));
@@ -115,6 +115,8 @@ namespace Example {
         private static float F(object value) => float.Parse(value.ToString(), CultureInfo.InvariantCulture);
         private static List<object> L(object value) => (List<object>) value;
 
+        private static void SetSetting(string name, bool value) => Module.SettingsType.GetProperty(name).SetValue(Module._Settings, value);
+
         public void Step(string kind, object value) {
             switch (kind) {
                 case "speed":
@@ -127,7 +129,7 @@ namespace Example {
                     Level.Session.SetFlag(L(value)[0].ToString(), bool.Parse(L(value)[1].ToString()));
                     break;
                 case "setting":
-                    Module.SettingsType.GetProperty(L(value)[0].ToString()).SetValue(Module._Settings, bool.Parse(L(value)[1].ToString()));
+                    SetSetting(L(value)[0].ToString(), bool.Parse(L(value)[1].ToString()));
                     break;
                 case "die":
                     PlayerDeadBody body = Player.Die(Vector2.Zero);

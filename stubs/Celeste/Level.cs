@@ -106,7 +106,8 @@ namespace Celeste {
             LoadLevel(Player.IntroTypes.Respawn);
         }
 
-        public bool UpdatesEntity(Entity entity) =>
+        /// <summary>Pause, transition and freeze gating by the entity's tags.</summary>
+        public override bool UpdatesEntity(Entity entity) =>
             (!Paused || entity.TagCheck(Tags.PauseUpdate)) && (!Transitioning || entity.TagCheck(Tags.TransitionUpdate)) && (!Frozen || entity.TagCheck(Tags.FrozenUpdate));
 
         public override void Update() {

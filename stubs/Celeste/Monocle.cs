@@ -67,6 +67,8 @@ namespace Monocle {
             Update();
             AfterUpdate();
         }
+        /// <summary>Whether the entity updates this frame; a plain scene updates all.</summary>
+        public virtual bool UpdatesEntity(Entity entity) => true;
         public void Add(Entity entity) => Entities.Add(entity);
         public void Remove(Entity entity) => Entities.Remove(entity);
         public IEnumerable<Entity> GetEntitiesExcludingTagMask(int mask) => Entities.Where(e => (e.Tag & mask) == 0).ToList();
@@ -93,12 +95,7 @@ namespace Monocle {
 
         public void Add(Entity entity) {
             if (!locked) {
-                if (current.Add(entity)) {
-                    entities.Add(entity);
-                    unawoken.Add(entity);
-                    Scene.Tracker.EntityAdded(entity);
-                    entity.Added(Scene);
-                }
+                AddNow(entity);
             } else if (!adding.Contains(entity) && !current.Contains(entity)) {
                 adding.Add(entity);
                 toAdd.Add(entity);
@@ -108,6 +105,14 @@ namespace Monocle {
             if (!locked) {
                 if (current.Remove(entity)) RemoveNow(entity);
             } else if (!toRemove.Contains(entity) && current.Contains(entity)) toRemove.Add(entity);
+        }
+        private void AddNow(Entity entity) {
+            if (current.Add(entity)) {
+                entities.Add(entity);
+                unawoken.Add(entity);
+                Scene.Tracker.EntityAdded(entity);
+                entity.Added(Scene);
+            }
         }
         private void RemoveNow(Entity entity) {
             entities.Remove(entity);
@@ -119,15 +124,7 @@ namespace Monocle {
         public void UpdateLists() {
             bool wasLocked = locked;
             locked = true;
-            for (int i = 0; i < toAdd.Count; i++) {
-                Entity entity = toAdd[i];
-                if (current.Add(entity)) {
-                    entities.Add(entity);
-                    unawoken.Add(entity);
-                    Scene.Tracker.EntityAdded(entity);
-                    entity.Added(Scene);
-                }
-            }
+            for (int i = 0; i < toAdd.Count; i++) AddNow(toAdd[i]);
             for (int i = 0; i < toRemove.Count; i++) {
                 if (current.Remove(toRemove[i])) RemoveNow(toRemove[i]);
             }
@@ -155,11 +152,6 @@ namespace Monocle {
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    public static class SceneGate {
-        /// <summary>Pause, transition and freeze gating by the entity's tags; a plain scene updates all.</summary>
-        public static bool UpdatesEntity(this Scene scene, Entity entity) => scene is not Celeste.Level level || level.UpdatesEntity(entity);
-    }
-
     public class Entity : IEnumerable<Component> {
         public Vector2 Position;
         public bool Active = true;
@@ -167,7 +159,6 @@ namespace Monocle {
         public bool Collidable = true;
         public Scene Scene { get; private set; }
         public ComponentList Components;
-        private int tag;
         private Collider collider;
 
         public Entity(Vector2 position) {
@@ -176,10 +167,10 @@ namespace Monocle {
         }
         public Entity() : this(Vector2.Zero) { }
 
-        public int Tag { get => tag; set => tag = value; }
+        public int Tag { get; set; }
         public void AddTag(int t) => Tag |= t;
         public void RemoveTag(int t) => Tag &= ~t;
-        public bool TagCheck(int t) => (tag & t) != 0;
+        public bool TagCheck(int t) => (Tag & t) != 0;
 
         public float X { get => Position.X; set => Position.X = value; }
         public float Y { get => Position.Y; set => Position.Y = value; }
@@ -340,11 +331,6 @@ namespace Monocle {
 
         public Dictionary<Type, List<Entity>> Entities = new Dictionary<Type, List<Entity>>();
         public Dictionary<Type, List<Component>> Components = new Dictionary<Type, List<Component>>();
-
-        public Tracker() {
-            foreach (Type type in StoredEntityTypes) Entities[type] = new List<Entity>();
-            foreach (Type type in StoredComponentTypes) Components[type] = new List<Component>();
-        }
 
         /// <summary>Reads [Tracked] from every loaded assembly, as the engine does at start.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
