@@ -55,6 +55,12 @@ namespace Bitsbolts.Tests {
                 host.RunFrames(3);
                 Assert.Single(host.Level.Tracker.GetEntities<PassageController>());
                 Assert.Equal(new Rectangle(0, 0, 640, 184), host.Level.Bounds);
+
+                // A death unloads the old controller with the room; the new one opens the rooms in view again.
+                host.Step("die", true);
+                host.RunFrames(1);
+                Assert.Single(host.Level.Tracker.GetEntities<PassageController>());
+                Assert.Equal(new Rectangle(0, 0, 640, 184), host.Level.Bounds);
             } finally {
                 MainModule.Settings.PassagesController = false;
             }

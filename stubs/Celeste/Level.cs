@@ -81,7 +81,7 @@ namespace Celeste {
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void UnloadLevel() {
-            foreach (Entity entity in GetEntitiesExcludingTagMask(Tags.Persistent | Tags.Global)) Remove(entity);
+            foreach (Entity entity in GetEntitiesExcludingTagMask(Tags.Global)) Remove(entity);
             loadedEntities.Clear();
         }
 
@@ -90,7 +90,7 @@ namespace Celeste {
             Player player = Tracker.GetEntity<Player>();
             player.CleanUpTriggers();
             Transitioning = true;
-            UnloadLevel();
+            foreach (Entity entity in GetEntitiesExcludingTagMask(Tags.Persistent | Tags.Global)) Remove(entity);
             Session.Level = next.Name;
             Session.FirstLevel = false;
             Session.RespawnPoint = next.Spawns.ClosestTo(player.Position);

@@ -218,10 +218,12 @@ namespace Celeste {
         public void GainFollower(Follower follower) {
             Followers.Add(follower);
             follower.Leader = this;
+            follower.Entity.AddTag(Tags.Persistent);
         }
         public void LoseFollower(Follower follower) {
             Followers.Remove(follower);
             follower.Leader = null;
+            follower.Entity.RemoveTag(Tags.Persistent);
         }
 
         /// <summary>Followers trail the leader's past points, the newest first.</summary>
