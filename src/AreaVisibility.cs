@@ -50,13 +50,12 @@ namespace Bitsbolts {
             // before the picker reads the area.
             cursor.Emit(OpCodes.Ldloc_0);
             cursor.Emit(OpCodes.Ldarg_1);
-            // Skips one step in the picker's direction from a mod chapter, wrapping with %. With
-            // 10 areas, id 9 and direction 1 gives 0. Two mod chapters in a row only move by one
-            // step, and a negative direction from id 0 gives -1.
+            // Keeps stepping in the picker's direction while the area is a mod chapter, wrapping
+            // at both ends. With 10 areas, id 9 and direction 1 gives 0, and id 0 and direction -1
+            // gives 9; a run of mod chapters is stepped over whole.
             cursor.EmitDelegate<Func<int, int, int>>((id, direction) => {
-                AreaData nextArea = AreaData.Areas[id];
-                if (nextArea.SID.StartsWith("bitsbolts/"))
-                    id = (id+direction) % AreaData.Areas.Count;
+                while (AreaData.Areas[id].SID.StartsWith("bitsbolts/"))
+                    id = (id + direction + AreaData.Areas.Count) % AreaData.Areas.Count;
 
                 return id;
             });

@@ -6,7 +6,7 @@ namespace Bitsbolts.Tests {
     public class PickerTests {
         private const string Areas = @"
 settings: {PassagesController: false}
-areas: [{sid: a/1, levelSet: a}, {sid: bitsbolts/x, levelSet: bitsbolts}, {sid: b/1, levelSet: b}, {sid: bitsbolts/y, levelSet: bitsbolts2}]
+areas: [{sid: bitsbolts/zero, levelSet: bitsbolts}, {sid: a/1, levelSet: a}, {sid: bitsbolts/x, levelSet: bitsbolts}, {sid: bitsbolts/y, levelSet: bitsbolts2}, {sid: b/1, levelSet: b}]
 rooms:
   - {name: a, bounds: [0, 0, 320, 184], spawns: [[16, 160]], entities: [], triggers: []}
 script:
@@ -25,13 +25,14 @@ script:
 
         [Fact]
         public void FileSelectPickerStepsOverModChaptersAndWraps() {
-            Assert.Equal(new[] { "Level set picked: b", "Level set picked: a" },
-                Play("  - pickLevelSet: 1\n  - pickLevelSet: 1\n"));
+            // From a, a run of two mod chapters is stepped over; stepping back from index 0 wraps to the end.
+            Assert.Equal(new[] { "Level set picked: a", "Level set picked: b", "Level set picked: a", "Level set picked: b" },
+                Play("  - pickLevelSet: 1\n  - pickLevelSet: 1\n  - pickLevelSet: 1\n  - pickLevelSet: -1\n"));
         }
 
         [Fact]
         public void ChapterSelectNeverCountsModChaptersAsAnotherLevelSet() {
-            Assert.Equal(new[] { "Level set switched: b", "Level set switched: a", "Level set switched: b" },
+            Assert.Equal(new[] { "Level set switched: a", "Level set switched: b", "Level set switched: a" },
                 Play("  - switchLevelSet: 1\n  - switchLevelSet: 1\n  - switchLevelSet: -1\n"));
         }
     }
