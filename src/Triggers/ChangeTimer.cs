@@ -35,7 +35,10 @@ namespace Bitsbolts.Triggers {
             base.OnEnter(player);
             Level level = Scene as Level;
             if (PreventStart && !level.TimerStarted) level.TimerStopped = true;
-            if (Start) level.TimerStarted = !(level.TimerStopped = false);
+            if (Start) {
+                level.TimerStopped = false;
+                level.TimerStarted = true;
+            }
             if (Stop) level.TimerStopped = true;
             if (Hide) level.TimerHidden = true;
         }

@@ -1,5 +1,5 @@
 // Stand-in for the game's level scene and map data: only the members the mod uses, written from its
-// callers, holding the IL shapes its hooks look for (see ../shared/PLAN.md). No rendering.
+// callers, holding the IL shapes its hooks look for. No rendering.
 using Monocle;
 
 namespace Celeste {
@@ -60,7 +60,7 @@ namespace Celeste {
             ZipMoversInSpace = InSpace;
             if (playerIntro != Player.IntroTypes.Transition) {
                 if (Session.JustStarted || Session.RespawnPoint == null) Session.RespawnPoint = GetSpawnPoint(offset);
-                Player player = new Player(Session.RespawnPoint.Value, playerIntro);
+                Player player = new Player(Session.RespawnPoint.Value);
                 Add(player);
                 Camera.Position = player.CameraTarget;
                 Session.JustStarted = false;
@@ -148,8 +148,7 @@ namespace Celeste {
     }
 
     public class LightningRenderer : Entity {
-        public int Resets;
-        public void Reset() => Resets++;
+        public void Reset() { }
     }
 
     public class ScreenWipe {

@@ -678,9 +678,7 @@ namespace Monocle {
     }
 
     public class PixelFont {
-        public string Face;
         public List<PixelFontSize> Sizes = new List<PixelFontSize>();
-        public PixelFont(string face) { Face = face; }
         public PixelFontSize Get(float size) => Sizes.OrderBy(s => Math.Abs(s.Size - size)).First();
     }
 }

@@ -22,15 +22,13 @@ namespace Celeste {
         public bool MuffleLanding;
         public bool Dead;
         public Vector2 DashDir;
-        public IntroTypes IntroType;
         public int Transitions;
         public Leader Leader;
         public PlayerHair Hair;
         public PlayerSprite Sprite;
         private HashSet<Trigger> triggersInside = new HashSet<Trigger>();
 
-        public Player(Vector2 position, IntroTypes introType) : base(position) {
-            IntroType = introType;
+        public Player(Vector2 position) : base(position) {
             Collider = new Hitbox(8f, 11f, -4f, -11f);
             Tag = Tags.Persistent;
             Add(Sprite = new PlayerSprite());

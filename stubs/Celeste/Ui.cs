@@ -38,7 +38,7 @@ namespace Celeste {
     }
 
     public static class ActiveFont {
-        public static PixelFont Font = new PixelFont("Renogare") { Sizes = { new PixelFontSize { Size = 64, LineHeight = 64 } } };
+        public static PixelFont Font = new PixelFont { Sizes = { new PixelFontSize { Size = 64, LineHeight = 64 } } };
         public static float BaseSize => 64f;
         public static void Draw(string text, Vector2 position, Vector2 justify, Vector2 scale, Color color) { }
     }
@@ -48,20 +48,13 @@ namespace Celeste {
         public class NewLine : Node { }
         public class NewPage : Node { }
         public class Char : Node {
-            public int Character;
-            public float Position;
-            public int Line;
-            public int Page;
             public float Scale;
-            public Color Color;
         }
 
         public class Text {
             public List<Node> Nodes = new List<Node>();
             public PixelFont Font;
             public float BaseSize;
-            public int Lines;
-            public int Pages;
             public void Draw(Vector2 position, Vector2 justify, Vector2 scale, float alpha, int start = 0, int end = int.MaxValue) { }
             public void DrawJustifyPerLine(Vector2 position, Vector2 justify, Vector2 scale, float alpha, int start = 0, int end = int.MaxValue) { }
         }
@@ -74,7 +67,6 @@ namespace Celeste {
         private float currentScale = 1f;
         private float currentPosition;
         private int currentLine;
-        private int currentPage;
 
         private FancyText(string text, int maxLineWidth, int linesPerPage) {
             this.text = text;
@@ -109,13 +101,11 @@ namespace Celeste {
                     float width = part.Sum(c => size.Measure(c)) * currentScale;
                     if (currentPosition > 0 && currentPosition + width > maxLineWidth) AddNewLine();
                     foreach (char c in part) {
-                        group.Nodes.Add(new Char { Character = c, Position = currentPosition, Line = currentLine, Page = currentPage, Scale = currentScale, Color = Color.White });
+                        group.Nodes.Add(new Char { Scale = currentScale });
                         currentPosition += size.Measure(c) * currentScale;
                     }
                 }
             }
-            group.Lines = currentLine + 1;
-            group.Pages = currentPage + 1;
             return group;
         }
 
@@ -131,7 +121,6 @@ namespace Celeste {
 
         private void AddNewPage() {
             group.Nodes.Add(new NewPage());
-            currentPage++;
             currentLine = 0;
             currentPosition = 0;
         }
@@ -146,12 +135,10 @@ namespace Celeste {
     public class TextMenu : Entity {
         public abstract class Item {
             public Action OnPressed;
-            public TextMenu Container;
         }
 
         public class Button : Item {
-            public string Label;
-            public Button(string label) { Label = label; }
+            public Button(string label) { }
             public Button Pressed(Action action) {
                 OnPressed = action;
                 return this;
@@ -169,7 +156,6 @@ namespace Celeste {
 
         public TextMenu Add(Item item) {
             Items.Add(item);
-            item.Container = this;
             return this;
         }
 

@@ -6,8 +6,6 @@ namespace MonoMod.Core.Platforms {
     public class PlatformTriple {
         // Every argument TryDisableInlining was called with, null included.
         public static List<MethodBase> Requested { get; } = new List<MethodBase>();
-        // The methods inlining was disabled for.
-        public static List<MethodBase> DisabledInlining { get; } = new List<MethodBase>();
 
         public static PlatformTriple Current { get; } = new PlatformTriple();
 
@@ -15,7 +13,6 @@ namespace MonoMod.Core.Platforms {
 
         public void TryDisableInlining(MethodBase method) {
             Requested.Add(method);
-            if (method != null) DisabledInlining.Add(method);
         }
     }
 
