@@ -75,8 +75,8 @@ namespace Bitsbolts {
         }
 
         static IEnumerator<Type> EnumerateSubclasses(Type type) {
-            // Searches only the entry assembly, so subclasses defined elsewhere are not covered.
-            foreach (Type subtype in (Assembly.GetEntryAssembly()).GetTypes()) {
+            // Searches every loaded assembly, so subclasses defined in mods are covered too.
+            foreach (Type subtype in AppDomain.CurrentDomain.GetAssemblies().SelectMany(asm => asm.GetTypesSafe())) {
                 if (type != subtype && type.IsAssignableFrom(subtype))
                     yield return subtype;
             }

@@ -3,6 +3,7 @@ using Microsoft.Xna.Framework;
 using MonoMod;
 using Monocle;
 using System;
+using System.Linq;
 using static Bitsbolts.Util;
 
 namespace Bitsbolts
@@ -203,8 +204,8 @@ namespace Bitsbolts
 
         public override bool Collide(ColliderList list)
         {
-            // Lets the list test each of its members against this polygon.
-            return list.Collide(this);
+            // Tests each of the list's members against this polygon through the general dispatch.
+            return list.colliders.Any(c => Collide(c));
         }
 
         public override bool Collide(Grid grid)

@@ -14,7 +14,8 @@ namespace Bitsbolts.Tests {
 
         [Fact]
         public void APassageOpensTheRoomBesideCrossesIntoItAndClosesItOnLeaving() {
-            Host host = TestMap.Start(Map("{name: Bitsbolts/Passage, id: 1, pos: [240, 100], size: [80, 84], attrs: {rooms: b, playerTransition: true}}"));
+            Host host = TestMap.Start(Map("{name: Bitsbolts/Passage, id: 1, pos: [240, 100], size: [80, 84], attrs: {rooms: b, playerTransition: true}}, " +
+                "{name: Bitsbolts/Passage, id: 2, pos: [0, 100], size: [40, 84], attrs: {rooms: ''}}"));
             host.Player.Speed = new Vector2(100, 0);
             host.RunFrames(140);
             Assert.True(BerryLoaded(host));

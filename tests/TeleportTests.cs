@@ -7,6 +7,10 @@ using Xunit;
 
 namespace Bitsbolts.Tests {
     public class TeleportTests {
+        private class OtherLeader : Leader {
+            public OtherLeader() : base(Vector2.Zero) { }
+        }
+
         [Fact]
         public void SeamlessTeleportMovesPlayerFollowersAndLoopingBackdropsUntilTheNextFullLoad() {
             Host host = TestMap.Start(@"
@@ -20,10 +24,15 @@ rooms:
 ");
             Backdrop looping = new Backdrop { Scroll = new Vector2(0.5f, 1) }, still = new Backdrop { LoopX = false, LoopY = false };
             host.Level.Background.Backdrops.AddRange(new[] { looping, still });
+            // A leader of a subclass from another assembly is found through the tracker too.
+            OtherLeader other = new OtherLeader();
+            host.Level.Add(new Monocle.Entity { other });
+            other.PastPoints.Add(Vector2.Zero);
             host.Player.Speed = new Vector2(60, 0);
             host.RunFrames(81);
             Assert.Equal(197, host.Player.X, 0.01);
             Assert.Equal(100, host.Player.Hair.Nodes[0].X);
+            Assert.Equal(new Vector2(100, 0), other.PastPoints.Last());
             host.RunFrames(1);
             Assert.Equal(192, host.Player.Leader.Followers.Single().Entity.X, 0.01);
             Assert.Equal(new Vector2(50, 0), looping.Position);

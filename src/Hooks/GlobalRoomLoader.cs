@@ -51,6 +51,7 @@ namespace Bitsbolts.Hooks {
 
         [OnUnload]
         public static void Unload() {
+            Events.OnMapDataLoad -= OnMapDataLoad;
             ILLevelLoadLevelHook?.Dispose();
         }
 

@@ -15,7 +15,7 @@ namespace Bitsbolts.Triggers {
     [Tracked]
     public class Passage : Trigger {
         internal string roomString;
-        internal HashSet<LevelData> Rooms;
+        internal HashSet<LevelData> Rooms = new();
         internal bool PlayerTransition;
 
         public Passage(EntityData data, Vector2 offset) : base(data, offset) {
@@ -30,7 +30,7 @@ namespace Bitsbolts.Triggers {
 
         public override void Added(Scene scene) {
             base.Added(scene);
-            // With an empty "rooms" attribute, Rooms is never assigned. Level names can only be
+            // With an empty "rooms" attribute, Rooms stays empty. Level names can only be
             // resolved here, once the scene's map data is available.
             if (roomString != string.Empty) {
                 Rooms = Parsing.ParseLevelsList(roomString, (scene as Level).Session.MapData)

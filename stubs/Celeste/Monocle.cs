@@ -507,8 +507,6 @@ namespace Monocle {
         public override bool Collide(Grid grid) => colliders.Any(c => c.Collide(grid));
         public override bool Collide(Circle circle) => colliders.Any(c => c.Collide(circle));
         public override bool Collide(ColliderList list) => colliders.Any(c => c.Collide(list));
-        /// <summary>Each member against a collider of any kind, through the general dispatch.</summary>
-        public new bool Collide(Collider collider) => colliders.Any(c => c.Collide(collider));
     }
 
     /// <summary>Solid tile grid; the stand-in maps have no tiles, so it collides with nothing.</summary>
