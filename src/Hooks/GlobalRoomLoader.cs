@@ -139,7 +139,7 @@ namespace Bitsbolts.Hooks {
                            let controller = pair.Value
                            where Parsing.GetFlagstrs(level.Session, controller.Flags).All(f => f.Value) // all controller flags enabled
                            where controller.Rooms == null || controller.Rooms.ContainsKey(level.Session.Level) // is in whole level mode or currently in an attached room
-                           where ((intro != Player.IntroTypes.Transition && intro != (Player.IntroTypes)0x0BB00001 && intro != (Player.IntroTypes)0x0BB00002) || controller.DuringTransition) // live load if it is supposed to
+                           where ((intro != Player.IntroTypes.Transition && intro != (Player.IntroTypes)PassageExt.IntroTypes.PassageOpen && intro != (Player.IntroTypes)PassageExt.IntroTypes.PassageCross) || controller.DuringTransition) // live load if it is supposed to
                            select pair.Key;
 
                 if (!RoomIter.Any())

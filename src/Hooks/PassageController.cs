@@ -22,8 +22,8 @@ namespace Bitsbolts.Hooks {
             orig(level, playerIntro, isFromLoader);
             if (MainModule.Settings.PassagesController) {
                 // Adds a controller only on a fresh load with none present. Transitions and the
-                // two custom intro values keep the existing one.
-                if (level.Tracker.GetEntities<Bitsbolts.Entities.PassageController>().Count == 0 && playerIntro != Player.IntroTypes.Transition && playerIntro != (Player.IntroTypes)0x0BB00001 && playerIntro != (Player.IntroTypes)0x0BB00002) {
+                // two passage intros keep the existing one.
+                if (level.Tracker.GetEntities<Bitsbolts.Entities.PassageController>().Count == 0 && playerIntro != Player.IntroTypes.Transition && playerIntro != (Player.IntroTypes)PassageExt.IntroTypes.PassageOpen && playerIntro != (Player.IntroTypes)PassageExt.IntroTypes.PassageCross) {
                     level.Add(new Bitsbolts.Entities.PassageController());
                 }
             }
