@@ -99,10 +99,10 @@ namespace Bitsbolts {
 
             // Entities with any of these tags outlive a single room, so they are never claimed by
             // a room's set and never removed when a room closes.
-            int mask = (int) Celeste.Tags.Global | (int) Celeste.Tags.Persistent | (int) PassageExt.Tags.Lucid;
+            int mask = Celeste.Tags.Global | Celeste.Tags.Persistent | PassageExt.Tags.Lucid;
 
             Player player = level.Tracker.GetEntity<Player>();
-            player.AddTag((int) PassageExt.Tags.Lucid);
+            player.AddTag(PassageExt.Tags.Lucid);
 
             if (openPassages.Count == 0) {
                 // first time opening
@@ -162,7 +162,7 @@ namespace Bitsbolts {
             DynamicData dyn = DynamicData.For(level);
 
             Player player = level.Tracker.GetEntity<Player>();
-            player.AddTag((int) PassageExt.Tags.Lucid);
+            player.AddTag(PassageExt.Tags.Lucid);
 
             // Rooms with no spawn point, or dummy rooms, are not crossed into, but the player has
             // already been tagged Lucid.
@@ -178,7 +178,7 @@ namespace Bitsbolts {
             RespawnTargetTrigger entity = player.CollideFirst<RespawnTargetTrigger>();
 
             // changing rooms ~necessitates~ changing the spawn because their absolute coordinates are different
-            level.Session.RespawnPoint = new Vector2?(Calc.ClosestTo(nextLevel.Spawns, entity?.Target ?? player.Position));
+            level.Session.RespawnPoint = Calc.ClosestTo(nextLevel.Spawns, entity?.Target ?? player.Position);
             if (playerTransition) {
                 player.OnTransition();
             }
@@ -213,10 +213,10 @@ namespace Bitsbolts {
             Dictionary<LevelData, HashSet<Entity>> openPassages = level.GetPassageEntities();
             HashSet<Entity> roamingEntities = level.GetPassageRoamingEntities();
 
-            int mask = (int) Celeste.Tags.Global | (int) Celeste.Tags.Persistent | (int) PassageExt.Tags.Lucid;
+            int mask = Celeste.Tags.Global | Celeste.Tags.Persistent | PassageExt.Tags.Lucid;
 
             Player player = level.Tracker.GetEntity<Player>();
-            player.AddTag((int) PassageExt.Tags.Lucid);
+            player.AddTag(PassageExt.Tags.Lucid);
 
             LevelData curLevel = level.Session.LevelData;
             if (!openPassages.ContainsKey(level.Session.LevelData)) {

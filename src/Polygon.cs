@@ -126,8 +126,7 @@ namespace Bitsbolts
 
         public override Collider Clone()
         {
-            Polygon collider = new Polygon((Vector2[]) points.Clone()) { Position = Position };
-            return collider;
+            return new Polygon((Vector2[]) points.Clone()) { Position = Position };
         }
 
         public override void Render(Camera camera, Color color)

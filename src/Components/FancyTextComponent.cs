@@ -22,7 +22,7 @@ namespace Bitsbolts.Components {
             this.Size = new Vector2(FancyTextExt.CalcLinesWidth(this.Text), FancyTextExt.CalcLinesHeight(this.Text));
             this.JustifyPerLine = justifyPerLine;
             // Defaults to top centre.
-            this.Justify = (justify != null) ? (Vector2) justify : new Vector2(0.5f, 0f);
+            this.Justify = justify ?? new Vector2(0.5f, 0f);
         }
 
         public override void Render() {

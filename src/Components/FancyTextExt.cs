@@ -50,8 +50,7 @@ namespace Bitsbolts.Components {
                     lineScale = 0;
                     continue;
                 } else {
-                    FancyText.Char @char;
-                    if (node is FancyText.Char && (@char = (FancyText.Char)node) != null) {
+                    if (node is FancyText.Char @char) {
                         lineScale = Math.Max(@char.Scale, lineScale);
                     }
                 }
@@ -101,18 +100,17 @@ namespace Bitsbolts.Components {
         }
 
         static void OnFancyTextParseParam(string cmd, FancyText text, List<string> args) {
-            string text1 = cmd;
             DynamicData data = DynamicData.For(text);
             // The ^ tag sets the scale from its first argument; with no argument or an unparsable
             // one the scale becomes 1 or 0 respectively, since TryParse writes 0 on failure.
-            if (text1.Equals("^")) {
+            if (cmd.Equals("^")) {
                 float result = 1f;
                 if (args.Count > 0) {
                     float.TryParse(args[0], NumberStyles.Float, CultureInfo.InvariantCulture, out result);
                 }
                 data.Set("currentScale", result);
                 return;
-            } else if (text1.Equals("/^")) {
+            } else if (cmd.Equals("/^")) {
                 data.Set("currentScale", 1f);
                 return;
 

@@ -62,7 +62,7 @@ namespace Bitsbolts.Entities
                 return;
 
             Camera cam = level.Camera;
-            Player player = (level as Level).Tracker.GetEntity<Player>();
+            Player player = level.Tracker.GetEntity<Player>();
             if (player == null)
                 return;
             float margin = 32f;

@@ -29,7 +29,7 @@ internal class DisableInliningOverlay : Overlay
 
     internal DisableInliningOverlay()
     {
-        this.Tag |= (int)Tags.HUD | (int)Tags.PauseUpdate | (int)Tags.FrozenUpdate | (int)Tags.TransitionUpdate;
+        this.Tag |= Tags.HUD | Tags.PauseUpdate | Tags.FrozenUpdate | Tags.TransitionUpdate;
     }
 
     public override void Added(Scene scene)

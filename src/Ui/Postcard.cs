@@ -30,7 +30,7 @@ namespace Bitsbolts.Ui
             Active = false;
             Visible = false;
             Texture = GFX.Gui["bitsbolts/postcard"];
-            AddTag((int)Tags.HUD);
+            AddTag(Tags.HUD);
             Add(new BeforeRenderHook(BeforeRender));
         }
 
