@@ -76,9 +76,9 @@ namespace Bitsbolts {
         /// </summary>
         public static MapDataTracker GetTracker(this MapData mapData) {
             DynamicData data = DynamicData.For(mapData);
-            if (data.TryGet("_bitsbolts_Tracker", out var tracker)
-                && tracker is MapDataTracker tracker1) {
-                return tracker1;
+            if (data.TryGet("_bitsbolts_Tracker", out var value)
+                && value is MapDataTracker tracker) {
+                return tracker;
             } else {
                 MapDataTracker newTracker = new MapDataTracker();
                 data.Set("_bitsbolts_Tracker", newTracker);

@@ -36,7 +36,7 @@ namespace Bitsbolts.Entities
             // The current room is kept loaded, so it is taken out of the set before the rest are
             // closed.
             PassagesInView.Remove(level.Session.LevelData);
-            Logger.Log(LogLevel.Info, "Bitsbolts.Entities.PassageControllers", $"Closing passages: [{string.Join(",", PassagesInView.Select(level2 => level2.Name))}]");
+            Logger.Log(LogLevel.Info, "Bitsbolts.Entities.PassageControllers", $"Closing passages: [{string.Join(",", PassagesInView.Select(room => room.Name))}]");
             PassageExt.ClosePassage(level, PassagesInView.ToList());
             PassagesInView.Clear();
         }
@@ -69,20 +69,20 @@ namespace Bitsbolts.Entities
 
             HashSet<LevelData> opening = new HashSet<LevelData>();
             HashSet<LevelData> closing = new HashSet<LevelData>();
-            foreach (LevelData level2 in level.Session.MapData.Levels)
+            foreach (LevelData room in level.Session.MapData.Levels)
             {
-                int levelmaxx = level2.Bounds.X + level2.Bounds.Width;
-                int levelmaxy = level2.Bounds.Y + level2.Bounds.Height;
+                int levelmaxx = room.Bounds.X + room.Bounds.Width;
+                int levelmaxy = room.Bounds.Y + room.Bounds.Height;
                 // Overlap test against the camera rectangle grown by the margin on every side, so
                 // rooms load 32 pixels before they become visible.
-                if (cam.Left - margin <= levelmaxx && cam.Top - margin <= levelmaxy && level2.Bounds.X <= cam.Right + margin && level2.Bounds.Y <= cam.Bottom + margin)
+                if (cam.Left - margin <= levelmaxx && cam.Top - margin <= levelmaxy && room.Bounds.X <= cam.Right + margin && room.Bounds.Y <= cam.Bottom + margin)
                 {
-                    if (!PassagesInView.Contains(level2))
-                        opening.Add(level2);
+                    if (!PassagesInView.Contains(room))
+                        opening.Add(room);
                 }
-                else if (PassagesInView.Contains(level2))
+                else if (PassagesInView.Contains(room))
                 {
-                    closing.Add(level2);
+                    closing.Add(room);
                 }
             }
 
@@ -91,7 +91,7 @@ namespace Bitsbolts.Entities
 
             if (opening.Count > 0)
             {
-                Logger.Log(LogLevel.Info, "Bitsbolts.Entities.PassageControllers", $"Opening passages: [{string.Join(",", opening.Select(level2 => level2.Name))}]");
+                Logger.Log(LogLevel.Info, "Bitsbolts.Entities.PassageControllers", $"Opening passages: [{string.Join(",", opening.Select(room => room.Name))}]");
                 PassageExt.OpenPassage(level, opening.ToList());
                 PassagesInView.UnionWith(opening);
             }
@@ -113,7 +113,7 @@ namespace Bitsbolts.Entities
             {
                 // The current room is never closed, even if the camera has moved past it.
                 closing.Remove(level.Session.LevelData);
-                Logger.Log(LogLevel.Info, "Bitsbolts.Entities.PassageControllers", $"Closing passages: [{string.Join(",", closing.Select(level2 => level2.Name))}]");
+                Logger.Log(LogLevel.Info, "Bitsbolts.Entities.PassageControllers", $"Closing passages: [{string.Join(",", closing.Select(room => room.Name))}]");
                 PassageExt.ClosePassage(level, closing.ToList());
                 PassagesInView.ExceptWith(closing);
             }

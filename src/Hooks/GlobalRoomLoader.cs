@@ -98,14 +98,14 @@ namespace Bitsbolts.Hooks {
                 foreach (var entity in level.Entities) {
                     entity.Position += offset;
                     if (entity.Nodes != null)
-                        for (int i2 = 0; i2 < entity.Nodes.Length; i2++)
-                            entity.Nodes[i2] += offset;
+                        for (int j = 0; j < entity.Nodes.Length; j++)
+                            entity.Nodes[j] += offset;
                 }
                 foreach (var entity in level.Triggers) {
                     entity.Position += offset;
                     if (entity.Nodes != null)
-                        for (int i2 = 0; i2 < entity.Nodes.Length; i2++)
-                            entity.Nodes[i2] += offset;
+                        for (int j = 0; j < entity.Nodes.Length; j++)
+                            entity.Nodes[j] += offset;
                 }
                 Logger.Log(LogLevel.Debug, "Bitsbolts.Hooks.GlobalRoomLoader", $"Offsetting room {level.Name} entities by {offset}");
                 DynamicData.For(level).Set("_bitsbolts_globalroomoffset", (bool?)true);

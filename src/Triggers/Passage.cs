@@ -58,7 +58,7 @@ namespace Bitsbolts.Triggers {
                 }
 
                 nowOpening.ExceptWith(previouslyActive);
-                Logger.Log("Bitsbolts.Triggers.Passage", $"Opening passages: [{string.Join(",", nowOpening.Select((LevelData level2) => level2.Name))}]");
+                Logger.Log("Bitsbolts.Triggers.Passage", $"Opening passages: [{string.Join(",", nowOpening.Select((LevelData room) => room.Name))}]");
                 level.OpenPassage(nowOpening.ToList());
             };
         }
@@ -108,7 +108,7 @@ namespace Bitsbolts.Triggers {
                 // Only this passage's rooms are closed, and only those that are open and not kept
                 // open by another triggered passage.
                 IEnumerable<LevelData> closing = Rooms.Except(needed).Intersect(active);
-                Logger.Log("Bitsbolts.Triggers.Passage", $"Closing passages: [{string.Join(",", closing.Select((LevelData level2) => level2.Name))}]");
+                Logger.Log("Bitsbolts.Triggers.Passage", $"Closing passages: [{string.Join(",", closing.Select((LevelData room) => room.Name))}]");
                 level.ClosePassage(closing.ToList());
             };
         }
